@@ -26,6 +26,7 @@ static async Task<int> RunAsync(string[] args)
             builder = builder.WithLoopbackCapture();
         }
 
+        using var stopped = new CancellationTokenSource();
         await using var recorder = builder.Build();
         var output = Console.OpenStandardOutput();
         var outputLock = new object();
@@ -41,7 +42,6 @@ static async Task<int> RunAsync(string[] args)
             }
         };
 
-        using var stopped = new CancellationTokenSource();
         recorder.RecordingStopped += (_, eventArgs) =>
         {
             captureError = eventArgs.Exception;
