@@ -2,8 +2,7 @@ using System.Text.Json;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
-var exitCode = await RunAsync(args);
-return exitCode;
+return await RunAsync(args);
 
 static async Task<int> RunAsync(string[] args)
 {
